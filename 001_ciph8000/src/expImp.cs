@@ -265,14 +265,14 @@ namespace ciph8000
                             {
                                 if (MessageBox.Show("Czy usunąć zeskanowane kody?", "", MessageBoxButtons.YesNo) == DialogResult.Yes)
                                 {
-                                    magDB.Delete(docName);
+                                    DeleteDoc(docName);
                                 }
                             }
                             else
                             {
                                 if (MessageBox.Show("Czy usunąć dokument: " + docName + " ?", "", MessageBoxButtons.YesNo) == DialogResult.Yes)
                                 {
-                                    magDB.Delete(docName);
+                                    DeleteDoc(docName);
                                 }
                             }
                         }
@@ -309,7 +309,7 @@ namespace ciph8000
         {
             try
             {
-                int N = 1;
+                int N = 0;
                 using (StreamReader sr = new StreamReader(produkty, Encoding.GetEncoding("Windows-1250")))
                 {
                     // The output is ASCII: letters that PolishLeter does not map become '?'.
@@ -324,10 +324,12 @@ namespace ciph8000
                                 break;
                             }
 
+                            // N is the number of the line just read, blank ones included.
+                            N++;
+
                             var st = S.Split('\t');
 
-                            // Blank lines and lines without a tab are skipped, and they are not
-                            // counted in N.
+                            // Blank lines and lines without a tab are skipped.
                             if (st.Length < 2)
                             {
                                 continue;
@@ -340,10 +342,6 @@ namespace ciph8000
                                 MessageBox.Show("Plik: " + produkty + "\n\nnie jest w fomacie TELNELIX\n\nLinia: " + N);
                                 return false;
                             }
-
-                            // N counts only accepted lines, so the line number shown on a bad row
-                            // does not include the skipped lines.
-                            N++;
 
                             string S2;
 
@@ -694,9 +692,9 @@ namespace ciph8000
             {
                 try
                 {
-                    // i is the first cell of a row; the rows start at cell 18, and the loop stops
-                    // at Length-18. For example, with 72 cells it reads the rows at 18 and 36.
-                    for (int i = 18; i < collumns.Length - 18; i += 18)
+                    // i is the first cell of a row; the rows start at cell 18, and the last row
+                    // starts at Length-18. For example, with 72 cells it reads the rows at 18, 36 and 54.
+                    for (int i = 18; i <= collumns.Length - 18; i += 18)
                     {
                         if (collumns[i + c1].Trim() == "") continue;// bez EANu
 
