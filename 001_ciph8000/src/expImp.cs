@@ -117,7 +117,12 @@ namespace ciph8000
             
             // Runs only after a successful send, so a failed export leaves the Optima list on the
             // clipboard for another try.
-            if (R && Program.gm == Program.GM.Optima) Clipboard.Clear(); // po ekspocie
+            if (R && Program.gm == Program.GM.Optima)
+            {
+                Clipboard.Clear(); // po ekspocie
+                // Under Mono the clearing reaches the X server only when events are processed.
+                Application.DoEvents();
+            }
 
             return R;
         }
@@ -386,31 +391,32 @@ namespace ciph8000
         // przenos produkty.txt 
         // przenoc kody.txt
         //-----
+        // Paths start with .\ so that Mono maps their backslashes as well.
         private static bool WFmag(bool Import)
         {
             if (Application.StartupPath.ToUpper().Contains("DCOLL"))
             {
                 if (Import)
                 {
-                    if (File.Exists("DCOLL\\mgr_a.txt")) if(!DeleteFile("DCOLL\\mgr_a.txt")) return false;
-                    if (File.Exists("DCOLL\\kody.txt"))
+                    if (File.Exists(".\\DCOLL\\mgr_a.txt")) if(!DeleteFile(".\\DCOLL\\mgr_a.txt")) return false;
+                    if (File.Exists(".\\DCOLL\\kody.txt"))
                     {
-                        if (!MoveFile("DCOLL\\kody.txt", "DCOLL\\mgr_a.txt")) return false;
+                        if (!MoveFile(".\\DCOLL\\kody.txt", ".\\DCOLL\\mgr_a.txt")) return false;
                     }
                     else
                     {
-                        if (!MoveFile("kody.txt", "DCOLL\\mgr_a.txt")) return false;
+                        if (!MoveFile("kody.txt", ".\\DCOLL\\mgr_a.txt")) return false;
                     }
                 }
                 else
                 {
-                    if (File.Exists("DCOLL\\produkty.txt")) if(!DeleteFile("DCOLL\\produkty.txt")) return false;
-                    if (!File.Exists("DCOLL\\mgs_a.txt"))
+                    if (File.Exists(".\\DCOLL\\produkty.txt")) if(!DeleteFile(".\\DCOLL\\produkty.txt")) return false;
+                    if (!File.Exists(".\\DCOLL\\mgs_a.txt"))
                     {
                         MessageBox.Show("Brak pliku: DCOLL\\MGS_A.TXT z towarami !");
                         return false;
                     }
-                    if (!MoveFile("DCOLL\\mgs_a.txt", "DCOLL\\produkty.txt")) return false;
+                    if (!MoveFile(".\\DCOLL\\mgs_a.txt", ".\\DCOLL\\produkty.txt")) return false;
                 }
             }
             

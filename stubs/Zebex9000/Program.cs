@@ -76,17 +76,24 @@ namespace Zebex9000
             List<byte> frame = new List<byte>();
             byte[] buffer = new byte[4096];
             int n;
-            while ((n = line.Read(buffer, 0, buffer.Length)) > 0)
+            try
             {
-                for (int i = 0; i < n; i++)
+                while ((n = line.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    frame.Add(buffer[i]);
-                    if (buffer[i] == 0x0D)
+                    for (int i = 0; i < n; i++)
                     {
-                        Answer(frame.ToArray());
-                        frame.Clear();
+                        frame.Add(buffer[i]);
+                        if (buffer[i] == 0x0D)
+                        {
+                            Answer(frame.ToArray());
+                            frame.Clear();
+                        }
                     }
                 }
+            }
+            catch (IOException)
+            {
+                // the line is gone: socat ended when the command did
             }
         }
 
