@@ -75,13 +75,7 @@ namespace Tests
             Finish(run);
 
             Assert.Equal(new[] { "111\t2", "222\t1234.5", "333\t5", "444\t1" }, File.ReadAllLines(Path.Combine(Dir, "kody.txt")));
-            using (var db = new SqliteConnection("Data Source=" + Path.Combine(app, "ciph8000.db")))
-            {
-                db.Open();
-                var command = db.CreateCommand();
-                command.CommandText = "SELECT group_concat(DISTINCT nazwa) FROM tmp";
-                Assert.Equal("PZ 1/2026,WZ 2/2026", command.ExecuteScalar());
-            }
+            Assert.Equal("PZ 1/2026,WZ 2/2026", Documents(app));
         }
 
         [Fact]
@@ -101,6 +95,21 @@ namespace Tests
         }
 
         [Fact]
+        public void Ekomagazyn_example_exports_imports_and_deletes_the_document()
+        {
+            string app = Install("app");
+            string ekp = Directory.CreateDirectory(Path.Combine(Dir, "c:", "programData", "telnelix_soft", "miniMag", "ekp")).FullName;
+            File.WriteAllLines(Path.Combine(ekp, "produkty.txt"), new[] { "1\tMleko\t2,49\t1" }, Windows1250);
+            File.WriteAllLines(Path.Combine(Device, "records.txt"), new[] { "WZ 7/2026\t111\t3", "WZ 7/2026\t222\t1.500" });
+
+            string output = Finish(StartWithDevice(100, Path.Combine(app, "EkomagazynExample.exe")));
+
+            Assert.Equal(new[] { "1\tMleko\t2.49\t1\t0" }, File.ReadAllLines(Path.Combine(Device, "lookup.txt")));
+            Assert.Contains("Dokument: WZ 7/2026\nPozycja: WZ 7/2026\t111\t3\nPozycja: WZ 7/2026\t222\t1.500\n", output);
+            Assert.Null(Documents(app));
+        }
+
+        [Fact]
         public void Codec_number_is_the_exit_code()
         {
             Finish(Start(Path.Combine(Install("app"), "ciph8000.exe"), "/t", "/1234"), 44);
@@ -112,6 +121,18 @@ namespace Tests
             Assert.Equal("1234.5", sql.FormatujIlosc("1\u00a0234.500"));
             Assert.Equal("5", sql.FormatujIlosc("5.000"));
             Assert.Equal("100", sql.FormatujIlosc("100"));
+        }
+
+        /// <summary>The names of the documents in the database of ciph8000 installed in app.</summary>
+        static string Documents(string app)
+        {
+            using (var db = new SqliteConnection("Data Source=" + Path.Combine(app, "ciph8000.db")))
+            {
+                db.Open();
+                var command = db.CreateCommand();
+                command.CommandText = "SELECT group_concat(DISTINCT nazwa) FROM tmp";
+                return command.ExecuteScalar() as string;
+            }
         }
     }
 }

@@ -65,10 +65,11 @@ namespace ciph8000
 
             // In Ekomagazyn mode both the source and the converted list live under ProgramData, so
             // the working-directory defaults are replaced.
+            // Full paths: under Mono these are relative, and only a full path has its backslashes mapped.
             if (currDir != null) // Win 7 - Program Files nie mozna pisac
             {
-                dataFile = "c:\\programData\\telnelix_soft\\miniMag\\ekp\\produkty.txt";
-                destFile = "c:\\programData\\telnelix_soft\\miniMag\\ekp\\produkty.tmp";
+                dataFile = Path.GetFullPath("c:\\programData\\telnelix_soft\\miniMag\\ekp\\produkty.txt");
+                destFile = Path.GetFullPath("c:\\programData\\telnelix_soft\\miniMag\\ekp\\produkty.tmp");
             }
 
             // Optima takes its products from the clipboard and writes produkty.tmp itself, so
@@ -177,8 +178,8 @@ namespace ciph8000
 
                 if (currDir != null) // Win 7 - Program Files nie mozna pisac
                 {
-                    kody = "c:\\programData\\telnelix_soft\\miniMag\\ekp\\kody.txt";
-                    kodyTMP = "c:\\programData\\telnelix_soft\\miniMag\\ekp\\kody.tmp";
+                    kody = Path.GetFullPath("c:\\programData\\telnelix_soft\\miniMag\\ekp\\kody.txt");
+                    kodyTMP = Path.GetFullPath("c:\\programData\\telnelix_soft\\miniMag\\ekp\\kody.tmp");
                 }
 
                 // Old result files are deleted before the reader runs, so whatever exists
