@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -41,6 +44,35 @@ namespace Tests
 
             Assert.Contains("# Receive data completed !!", output);
             Assert.Equal(records, File.ReadAllLines(Path.Combine(Dir, "received.txt")));
+        }
+
+        [Fact]
+        public void ZalnoBex_keeps_the_file_when_the_device_stops_answering_mid_read()
+        {
+            File.WriteAllLines(Path.Combine(Device, "records.txt"), Enumerable.Range(1, 20000).Select(i => "PZ 1/2026\t" + i + "\t1"));
+            File.WriteAllText(Path.Combine(Dir, "received.txt"), "PZ 0/2026\t1\t1\r\n");
+
+            var run = StartWithDevice(100, ZalnoBex, "AUTO", "115200", "0", "0", "0", "received.txt");
+            while (!run.StandardOutput.ReadLine().StartsWith("# Wait for receive")) { }
+            Tool("kill", "-STOP " + run.Id);
+            Assert.Equal("Received data with errors!!", run.StandardOutput.ReadLine());
+            Tool("kill", "-CONT " + run.Id);
+            Finish(run);
+
+            Assert.Equal("PZ 0/2026\t1\t1\r\n", File.ReadAllText(Path.Combine(Dir, "received.txt")));
+        }
+
+        [Fact]
+        public void ZalnoBex_writes_in_the_encoding_its_usage_gives_the_code_of()
+        {
+            string usage = Finish(Start(ZalnoBex, "AUTO", "115200", "0", "0", "1", "received.txt"));
+            string utf8 = Regex.Match(usage, @"\((\d)\)->UTF8\b").Groups[1].Value;
+            File.WriteAllLines(Path.Combine(Device, "records.txt"), new[] { "Łódź\t5900000000017\t1" });
+
+            Finish(StartWithDevice(100, ZalnoBex, "AUTO", "115200", utf8, "0", "1", "received.txt"));
+
+            Assert.Equal(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes("Łódź\t5900000000017\t1\r\n")),
+                File.ReadAllBytes(Path.Combine(Dir, "received.txt")));
         }
 
         [Fact]

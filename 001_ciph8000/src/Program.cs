@@ -30,10 +30,20 @@ namespace ciph8000
         static int Main(string[] arg)
         {
             // A named mutex stops a second instance; the wait gives a closing instance one second
-            // to let go.
+            // to let go. One that ended without letting go leaves it abandoned, and then it is ours.
             Mutex mutex = new Mutex(true, "ciph8000_Telnelix_Soft");
 
-            if (!mutex.WaitOne(1000))
+            bool owned;
+            try
+            {
+                owned = mutex.WaitOne(1000);
+            }
+            catch (AbandonedMutexException)
+            {
+                owned = true;
+            }
+
+            if (!owned)
             {
                 MessageBox.Show("Ciph8000.exe jest już uruchomiony");
                 return -1;

@@ -463,7 +463,7 @@ namespace ciph8000
         {
             string S;
             ProcessStartInfo startInfo = new ProcessStartInfo();
-            Process process = new Process();
+            Process process;
             StringBuilder outputBuilder = new StringBuilder();
             startInfo.CreateNoWindow = true; //don’t show window
             startInfo.RedirectStandardOutput = true; //prepare for redirection
@@ -492,6 +492,7 @@ namespace ciph8000
             process.WaitForExit();
             
             S = outputBuilder.ToString();
+            process.Close();
 
             try
             {

@@ -104,11 +104,12 @@ namespace ZalnoBex
                 Console.WriteLine("* COM          Serial port name or auto detect VCOM                     *");
                 Console.WriteLine("*              COM1, COM2, AUTO                                         *");
                 Console.WriteLine("* Baudrate     9600, 115200....                                         *");
-                Console.WriteLine("* Encoding     (0)->ASCII                                               *");
+                Console.WriteLine("* Encoding     (0)->Default (system code page)                          *");
                 Console.WriteLine("*              (1)->BigEndianUnicode                                    *");
-                Console.WriteLine("*              (2)->UTF7                                                *");
-                Console.WriteLine("*              (3)->UTF8                                                *");
-                Console.WriteLine("*              (4)->UTF32                                               *");
+                Console.WriteLine("*              (2)->Unicode                                             *");
+                Console.WriteLine("*              (3)->UTF7                                                *");
+                Console.WriteLine("*              (4)->UTF8                                                *");
+                Console.WriteLine("*              (5)->UTF32                                               *");
                 Console.WriteLine("* Append       (0)->Overwrite mode                                      *");
                 Console.WriteLine("*              (1)->Append mode                                         *");
                 Console.WriteLine("* Progress     (0)->Do not display progress messages.                   *");
@@ -275,10 +276,10 @@ namespace ZalnoBex
 
             //Use your own string conversion functions 
             //to turn your byte values into something useful.
-            if (my.data.Count > 0)
+            if (my.result == true && my.data.Count > 0)
             {
-                // The output file is opened only when at least one record arrived, so a failed or
-                // empty transfer leaves an existing file untouched.
+                // The output file is opened only after a completed receive, so a failed transfer
+                // leaves an existing file untouched. A completed one of no records still writes it.
                 file = new StreamWriter(my.file, my.append, my.encoding);
                 for (iStatus = 0; iStatus < my.data.Count; iStatus++)
                 {
@@ -309,11 +310,11 @@ namespace ZalnoBex
         private static Boolean IsNumeric(object Expression)
         {
             Boolean blnIsNum;
-            Double result;
+            Int32 result;
 
-            // Parsing uses the invariant culture with any number style, so the check does not
-            // depend on the machine's regional settings.
-            blnIsNum = Double.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Any,
+            // Parsing uses the invariant culture and takes only a whole number, the form that
+            // int.Parse reads the baud rate in.
+            blnIsNum = Int32.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Integer,
               System.Globalization.NumberFormatInfo.InvariantInfo, out result);
             return blnIsNum;
         }

@@ -175,6 +175,7 @@ namespace LanteNix
                     //send Character table
                     if (nResult == 0 && my.lookUpTable.Count > 0)
                     {
+                        RepeatCount = 0;
                         for (int Cnt = 0; Cnt < my.lookUpTable.Count; Cnt++)
                         {
 			                hComm.WritePort(my.lookUpTable[Cnt], 0, my.lookUpTable[Cnt].Length);
@@ -186,6 +187,7 @@ namespace LanteNix
 				                // match.
 				                if (g_cReceBuf.Length == 4 && memcmp(ACK_NorChar, 0, g_cReceBuf, 0, ACK_NorChar.Length))
 				                {
+					                RepeatCount = 0;
 					                // The progress count leaves out the end marker, so the last
 					                // acknowledge shows nothing and the total is the number of
 					                // file lines.
@@ -195,9 +197,13 @@ namespace LanteNix
 				                else if (g_cReceBuf.Length == 4 && memcmp(NAK_NorChar, 0, g_cReceBuf, 0, NAK_NorChar.Length))
 				                {
 					                // On a NAK the index is stepped back so the same line is sent
-					                // again. There is no retry limit here, so a device that keeps
-					                // answering NAK keeps this loop running.
+					                // again, at most 30 times in a row.
 					                Cnt--;
+					                if (++RepeatCount >= 30)
+					                {
+						                nResult = -3;
+						                Console.WriteLine("# The device has not responsed!!");
+					                }
 				                }
 				                else if (g_cReceBuf.Length == 4 && memcmp(FUFF_CtrlChar, 0, g_cReceBuf, 0, FUFF_CtrlChar.Length-1))
 				                {
@@ -252,8 +258,9 @@ namespace LanteNix
         static bool IsNumeric(Object Expression)
         {
             bool isNum;
-            double retNum;
-            isNum = Double.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
+            int retNum;
+            // Only a whole number passes, the form that int.Parse reads the baud rate in.
+            isNum = Int32.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Integer, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
             return isNum;
         }
         /// <summary>
@@ -385,8 +392,6 @@ namespace LanteNix
                 error = "The baud rate must be numeric.";
                 return false;
             }
-            // IsNumeric accepts values such as decimals and thousands separators, which int.Parse
-            // then rejects by throwing an exception.
             my.baudrate = int.Parse(newargs[1]);
 
 
