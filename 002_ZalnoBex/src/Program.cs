@@ -276,7 +276,7 @@ namespace ZalnoBex
 
             //Use your own string conversion functions 
             //to turn your byte values into something useful.
-            if (my.result == true && my.data.Count > 0)
+            if (my.result == true)
             {
                 // The output file is opened only after a completed receive, so a failed transfer
                 // leaves an existing file untouched. A completed one of no records still writes it.
