@@ -14,13 +14,13 @@ namespace ZalnoBex
    class Program
    {
         //取得目前執行檔目錄
-        static string m_DevFile = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
+        static string m_ExeFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
 
         static SerialPort hComm = new SerialPort();
 
         struct SYSTEM_INFO
         {
-            public System.Text.Encoding encoding; //字集編碼
+            public Encoding encoding; //字集編碼
             //檔案內容
             public List<byte[]> data;
             //顯示接收狀況
@@ -78,7 +78,7 @@ namespace ZalnoBex
         static void Main(string[] args)
         {
             byte[] cCmdBuf = new byte[] { 0x0F, 0x07, 0x33, 0x51, 0x52, 0x45, 0x41, 0x44, 0x0D };
-            byte[] cSTX = new byte[] { 0x4F, 0x56, 0x45, 0x52, 0x0D };
+            byte[] cEND = new byte[] { 0x4F, 0x56, 0x45, 0x52, 0x0D };
             byte[] cACK = new byte[] { 0x41, 0x43, 0x4B, 0x0D };
             byte[] cNAK = new byte[] { 0x4E, 0x41, 0x4B, 0x0D };
             //-- Time佔15bytes
@@ -136,7 +136,7 @@ namespace ZalnoBex
                     //Init serial port
                     hComm.ResetPort(my.baudrate, true, true);
 
-                    System.Threading.Thread.Sleep(5);
+                    Thread.Sleep(5);
 
                     iTimeOut = 0;
                     Console.WriteLine("# Start receive data.");
@@ -145,7 +145,7 @@ namespace ZalnoBex
                         //PC_REQUEST_CONNECTION
                         hComm.WritePort(cCmdBuf, 4, 5);
                         hComm.ReadPort(ref g_cReceBuf, 500, 10000, false);
-                        if (g_cReceBuf.Length >= 4)
+                        if (g_cReceBuf.Length >= cACK.Length)
                         {
                             if (memcmp(cACK, 0, g_cReceBuf, 0, cACK.Length) == true)
                             {
@@ -153,7 +153,7 @@ namespace ZalnoBex
                                 // it is kept as the first record, so a reply of exactly 4 bytes
                                 // adds an empty record.
                                 byte[] data = new byte[g_cReceBuf.Length - cACK.Length];
-                                Array.Copy(g_cReceBuf, 4, data, 0, data.Length);
+                                Array.Copy(g_cReceBuf, cACK.Length, data, 0, data.Length);
                                 my.data.Add(data);
 
 
@@ -201,7 +201,7 @@ namespace ZalnoBex
                         hComm.ReadPort(ref g_cReceBuf, 100);
                         //END 5bytes
                         //是否為OVER End?
-                        if (g_cReceBuf.Length == cSTX.Length && memcmp(cSTX, 0, g_cReceBuf, 0, cSTX.Length) == true)
+                        if (g_cReceBuf.Length == cEND.Length && memcmp(cEND, 0, g_cReceBuf, 0, cEND.Length) == true)
                         {
                             // "Time" (4) plus 14 timestamp digits plus "\r" (1) is 19 bytes, which
                             // fills cTime exactly. StrToByteArray zeroes the buffer first, so a
@@ -354,7 +354,7 @@ namespace ZalnoBex
                 {
                     if (i < newargs.Length)
                     {
-                        newargs[i] = ((string)args[i]).Trim();
+                        newargs[i] = args[i].Trim();
                     }
                 }
             }
@@ -365,9 +365,9 @@ namespace ZalnoBex
                 // When the settings file is missing, a default one is written and false is
                 // returned with an empty error, so only the usage text is shown. The next run then
                 // uses the new file.
-                if (!File.Exists(m_DevFile + @"\DataReader.set"))
+                if (!File.Exists(m_ExeFolder + @"\DataReader.set"))
                 {
-                    StreamWriter cWriter = new StreamWriter(m_DevFile + @"\DataReader.set", false, Encoding.Default);
+                    StreamWriter cWriter = new StreamWriter(m_ExeFolder + @"\DataReader.set", false, Encoding.Default);
                     cWriter.WriteLine("AUTO");
                     cWriter.WriteLine("115200");
                     cWriter.WriteLine("0");
@@ -379,7 +379,7 @@ namespace ZalnoBex
                     return false;
                 }
 
-                StreamReader cReader = new StreamReader(m_DevFile + @"\DataReader.set", Encoding.Default);
+                StreamReader cReader = new StreamReader(m_ExeFolder + @"\DataReader.set", Encoding.Default);
                 List<string> argss = new List<string>();
                 string strline = cReader.ReadLine();
                 while (strline != null)
@@ -451,7 +451,7 @@ namespace ZalnoBex
             my.baudrate = int.Parse(newargs[1]);
 
             //check encoding
-            switch (((string)newargs[2]).Trim())
+            switch (newargs[2].Trim())
             {
                 case "1":
                     my.encoding = Encoding.BigEndianUnicode;
@@ -474,13 +474,13 @@ namespace ZalnoBex
             }
 
             //check append
-            my.append = (((string)newargs[3]).Trim() == "1");
+            my.append = (newargs[3].Trim() == "1");
 
             //check progress
-            my.display = (((string)newargs[4]).Trim() == "1");
+            my.display = (newargs[4].Trim() == "1");
 
             //check folder
-            FileInfo info = new FileInfo((string)newargs[5]);
+            FileInfo info = new FileInfo(newargs[5]);
             // Only the folder must exist; the file itself is created or appended to when records
             // are written.
             if (Directory.Exists(info.DirectoryName) == false)
