@@ -15,14 +15,14 @@ namespace LanteNix
 {
     class Program
     {
-        static string m_DevFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
+        static string m_ExeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
         static SerialPort hComm = new SerialPort();
         static SYSTEM_INFO my = new SYSTEM_INFO();
         static Byte[] g_cReceBuf = new Byte[0];
 
         static void Main(string[] args)
         {
-            byte[] ACK_CtrlChar = { 0x43, 0x49, 0x50, 0x48, 0x45, 0x52, 0x0D };
+            byte[] START_CtrlChar = { 0x43, 0x49, 0x50, 0x48, 0x45, 0x52, 0x0D };
             byte[] FUFF_CtrlChar = { 0x46, 0x55, 0x46, 0x46, 0x0D };
             byte[] ACK_NorChar = { 0x41, 0x43, 0x4B, 0x0D };
             byte[] NAK_NorChar = { 0x4e, 0x41, 0x4b, 0x0D };
@@ -130,9 +130,9 @@ namespace LanteNix
                             // The start command is sent again each time no four-byte reply comes
                             // within 500 ms. A reply of the right length that is not ACK ends the
                             // handshake with -5.
-                            hComm.WritePort(ACK_CtrlChar, 0, ACK_CtrlChar.Length);
-                            hComm.ReadPort(ref g_cReceBuf, 500, 4, false);
-                            if (g_cReceBuf.Length >= 4)
+                            hComm.WritePort(START_CtrlChar, 0, START_CtrlChar.Length);
+                            hComm.ReadPort(ref g_cReceBuf, 500, ACK_NorChar.Length, false);
+                            if (g_cReceBuf.Length >= ACK_NorChar.Length)
                             {
                                 if (memcmp(ACK_NorChar, 0, g_cReceBuf, 0, ACK_NorChar.Length))
                                 {
@@ -179,13 +179,13 @@ namespace LanteNix
                         for (int Cnt = 0; Cnt < my.lookUpTable.Count; Cnt++)
                         {
 			                hComm.WritePort(my.lookUpTable[Cnt], 0, my.lookUpTable[Cnt].Length);
-			                hComm.ReadPort(ref g_cReceBuf, 3000, 4, false);
-			                if (g_cReceBuf.Length >= 4)
+			                hComm.ReadPort(ref g_cReceBuf, 3000, ACK_NorChar.Length, false);
+			                if (g_cReceBuf.Length >= ACK_NorChar.Length)
 			                {
 				                // The read asks for 4 bytes, but each test also checks the exact
 				                // length so that a longer reply is never accepted on a prefix
 				                // match.
-				                if (g_cReceBuf.Length == 4 && memcmp(ACK_NorChar, 0, g_cReceBuf, 0, ACK_NorChar.Length))
+				                if (g_cReceBuf.Length == ACK_NorChar.Length && memcmp(ACK_NorChar, 0, g_cReceBuf, 0, ACK_NorChar.Length))
 				                {
 					                RepeatCount = 0;
 					                // The progress count leaves out the end marker, so the last
@@ -194,7 +194,7 @@ namespace LanteNix
 					                if (my.display && (Cnt + 1) <= (my.lookUpTable.Count - 1))
 						                Console.WriteLine("# Send package " + (Cnt + 1) + "/" + (my.lookUpTable.Count - 1));
 				                }
-				                else if (g_cReceBuf.Length == 4 && memcmp(NAK_NorChar, 0, g_cReceBuf, 0, NAK_NorChar.Length))
+				                else if (g_cReceBuf.Length == NAK_NorChar.Length && memcmp(NAK_NorChar, 0, g_cReceBuf, 0, NAK_NorChar.Length))
 				                {
 					                // On a NAK the index is stepped back so the same line is sent
 					                // again, at most 30 times in a row.
@@ -205,13 +205,13 @@ namespace LanteNix
 						                Console.WriteLine("# The device has not responsed!!");
 					                }
 				                }
-				                else if (g_cReceBuf.Length == 4 && memcmp(FUFF_CtrlChar, 0, g_cReceBuf, 0, FUFF_CtrlChar.Length-1))
+				                else if (g_cReceBuf.Length == FUFF_CtrlChar.Length-1 && memcmp(FUFF_CtrlChar, 0, g_cReceBuf, 0, FUFF_CtrlChar.Length-1))
 				                {
 					                nResult = -7;
 					                Console.WriteLine("# Memory Full Rec- " + (Cnt + 1) + "!!");
 
 				                }
-				                else if (g_cReceBuf.Length == 5 && memcmp(FUFF_CtrlChar, 0, g_cReceBuf, 0, FUFF_CtrlChar.Length))
+				                else if (g_cReceBuf.Length == FUFF_CtrlChar.Length && memcmp(FUFF_CtrlChar, 0, g_cReceBuf, 0, FUFF_CtrlChar.Length))
 				                {
 					                nResult = -7;
 					                Console.WriteLine("# Memory Full Rec- " + (Cnt + 1) + "!!");
@@ -304,10 +304,10 @@ namespace LanteNix
             {
                 // A missing settings file is created with default values, and the call fails so
                 // that usage is printed. The next run will then use the new file.
-                if (!File.Exists(m_DevFile + "\\Dlookup.set"))
+                if (!File.Exists(m_ExeFolder + "\\Dlookup.set"))
                 {
                     StreamWriter fw;
-                    fw = new StreamWriter( m_DevFile + "\\Dlookup.set", false, Encoding.Default);
+                    fw = new StreamWriter( m_ExeFolder + "\\Dlookup.set", false, Encoding.Default);
                     fw.WriteLine("AUTO");
                     fw.WriteLine("115200");
                     fw.WriteLine("1");
@@ -318,7 +318,7 @@ namespace LanteNix
                 }
 
                 StreamReader sr;
-                sr = new StreamReader(m_DevFile + "\\Dlookup.set", Encoding.Default);
+                sr = new StreamReader(m_ExeFolder + "\\Dlookup.set", Encoding.Default);
                 List<string> Param = new List<string>();
 
                 string str = "";
@@ -397,7 +397,7 @@ namespace LanteNix
 
 
             //progress
-            my.display = (newargs[2] == "1") ? true : false;
+            my.display = (newargs[2] == "1");
 
 
 
