@@ -651,15 +651,15 @@ namespace ciph8000
                 return false;
             }
             
-            int c0 = -1;
-            int c1 = -1;
-            int c2 = -1;
-            int c3 = -1;
+            int cNazwa = -1;
+            int cEan = -1;
+            int cCena = -1;
+            int cIlosc = -1;
 
             try
             {
                 // First() throws when no header matches; the empty catch leaves the index at -1.
-                c0 = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
+                cNazwa = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
                       where c.nazwa.Trim().ToLower() == "nazwa"
                       select c).First().ind;
             }
@@ -667,7 +667,7 @@ namespace ciph8000
 
             try
             {
-                c1 = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
+                cEan = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
                       where c.nazwa.Trim().ToLower() == "ean"
                       select c).First().ind;
             }
@@ -675,7 +675,7 @@ namespace ciph8000
 
             try
             {
-                c3 = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
+                cIlosc = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
                       where c.nazwa.Trim().ToLower() == "ilosc dostepna"
                       select c).First().ind;
             }
@@ -683,14 +683,14 @@ namespace ciph8000
 
             try
             {
-                c2 = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
+                cCena = (from c in collumns.Select((nazwa, ind) => new { nazwa, ind })
                       where c.nazwa.Trim().ToLower() == "cena"
                       select c).First().ind;
             }
             catch { }
 
             // Name and EAN are required. Missing quantity or price columns are written as 0.
-            if (c0 == -1 || c1 == -1)
+            if (cNazwa == -1 || cEan == -1)
             {
                 MessageBox.Show("Brak kodu ean lub nazwy produktu, zmień w Optimie widok produktów");
                 return false;
@@ -704,29 +704,29 @@ namespace ciph8000
                     // starts at Length-18. For example, with 72 cells it reads the rows at 18, 36 and 54.
                     for (int i = 18; i <= collumns.Length - 18; i += 18)
                     {
-                        if (collumns[i + c1].Trim() == "") continue;// bez EANu
+                        if (collumns[i + cEan].Trim() == "") continue;// bez EANu
 
-                        if (c3 != -1) // ilosc
+                        if (cIlosc != -1) // ilosc
                         {
                             // The value is parsed with a comma decimal and written with three
                             // decimals, so "5" becomes "5,000" before the commas are turned into
                             // points.
-                            var num = System.Convert.ToDecimal(collumns[i + c3].Replace('.', ','));
-                            collumns[i + c3] = num.ToString("N3");
+                            var num = System.Convert.ToDecimal(collumns[i + cIlosc].Replace('.', ','));
+                            collumns[i + cIlosc] = num.ToString("N3");
                         }
 
-                        string S3 = (c3 == -1 ? "0" : collumns[i + c3].Replace(',', '.'));
+                        string S3 = (cIlosc == -1 ? "0" : collumns[i + cIlosc].Replace(',', '.'));
                         
                         S3 = sql.FormatujIlosc(S3);
 
-                        string S2 = (c2 == -1 ? "0" : collumns[i + c2].Replace(',', '.'));
+                        string S2 = (cCena == -1 ? "0" : collumns[i + cCena].Replace(',', '.'));
                         
-                        string S4 = collumns[i + c0];
+                        string S4 = collumns[i + cNazwa];
                         
                         if (S4.Length > 32) S4 = S4.Substring(0, 32);
 
                         // Same layout as Convert: code, name, quantity, price, and a fixed 0.
-                        SW.WriteLine(collumns[i + c1] + "\t" + S4 + "\t" + S3 + "\t" + S2 + "\t0");
+                        SW.WriteLine(collumns[i + cEan] + "\t" + S4 + "\t" + S3 + "\t" + S2 + "\t0");
                     }
                 }
                 catch
