@@ -257,11 +257,9 @@ namespace LanteNix
 
         static bool IsNumeric(Object Expression)
         {
-            bool isNum;
             int retNum;
             // Only a whole number passes, the form that int.Parse reads the baud rate in.
-            isNum = Int32.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Integer, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
-            return isNum;
+            return Int32.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Integer, System.Globalization.NumberFormatInfo.InvariantInfo, out retNum);
         }
         /// <summary>
         /// Four arguments or more are taken from the command line, and anything beyond the fourth

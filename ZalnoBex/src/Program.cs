@@ -309,14 +309,12 @@ namespace ZalnoBex
         /// <returns></returns>
         private static Boolean IsNumeric(object Expression)
         {
-            Boolean blnIsNum;
             Int32 result;
 
             // Parsing uses the invariant culture and takes only a whole number, the form that
             // int.Parse reads the baud rate in.
-            blnIsNum = Int32.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Integer,
+            return Int32.TryParse(Convert.ToString(Expression), System.Globalization.NumberStyles.Integer,
               System.Globalization.NumberFormatInfo.InvariantInfo, out result);
-            return blnIsNum;
         }
 
         /// <summary>
